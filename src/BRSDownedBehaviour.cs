@@ -586,7 +586,7 @@ internal sealed class BRSDownedBehaviour : MonoBehaviour, Hoverable, Interactabl
     {
         if (_player == null || !_player.IsOwner() || !_player.IsDowned() || !TimedFriendReviveEnabled || session == 0 || ZNet.instance == null) return;
         Player reviver = ResolveRemoteReviver(sender, reviverId);
-        if (reviver == null || !BRSReviveRules.CanFriendRevive(reviver, _player, out _, requireMutualReviveCapability: false)) return;
+        if (reviver == null || !BRSReviveRules.CanFriendRevive(reviver, _player, out _, false)) return;
         // A stale hold is expired before deciding whether a new one may start.
         MaintainOwnerHold(true);
         // While another reviver holds, the begin is ignored without a reply and the client times

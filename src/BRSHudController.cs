@@ -1055,7 +1055,7 @@ namespace BraleNo
         /// Only a successfully localized name is cached. Fallback results (the raw prefab name) are
         /// retried on every call until ObjectDB is available.
         /// </summary>
-        private static string GetResurrectionItemDisplayName()
+        internal static string GetResurrectionItemDisplayName()
         {
             if (!string.IsNullOrEmpty(_cachedItemDisplayName))
                 return _cachedItemDisplayName;

@@ -1,0 +1,48 @@
+// Stand-in for ServerSync: it keeps what it is given. There is no server here, so it enforces
+// nothing.
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
+
+namespace ServerSync
+{
+    public class ConfigSync
+    {
+        private readonly List<object> m_entries = new List<object>();
+
+        public ConfigSync(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+        public string DisplayName { get; set; }
+        public string CurrentVersion { get; set; }
+        public string MinimumRequiredVersion { get; set; }
+        /// <summary>The entry that, when on, makes the server's values the ones in force.</summary>
+        public object LockingConfigEntry { get; private set; }
+
+        public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
+        {
+            SyncedConfigEntry<T> synced = new SyncedConfigEntry<T>(configEntry);
+            m_entries.Add(synced);
+            return synced;
+        }
+
+        public void AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig) where T : IConvertible
+        {
+            LockingConfigEntry = lockingConfig;
+        }
+    }
+
+    public class SyncedConfigEntry<T>
+    {
+        public SyncedConfigEntry(ConfigEntry<T> sourceConfig)
+        {
+            SourceConfig = sourceConfig;
+        }
+
+        public ConfigEntry<T> SourceConfig { get; }
+        public bool SynchronizedConfig { get; set; } = true;
+    }
+}
