@@ -25,6 +25,7 @@ namespace RalmeRa.Tests
             ZInput.SetButton("Use", false);
             Input.SetKey(KeyCode.Escape, false);
             Localization.Initialize();
+            BrivovelTranslator.translations.Clear();
             if (config != null) File.WriteAllText(Path.Combine(ConfigFolder, Launch.PluginGUID + ".cfg"), config);
             beforeLoad?.Invoke(ConfigFolder);
             Paths.ConfigPath = ConfigFolder;
@@ -35,26 +36,11 @@ namespace RalmeRa.Tests
         /// <summary>The local player, with an ObjectDB that has the mead and SoftDeath.</summary>
         internal Player Local(int meads = 0, Vector3 position = default)
         {
-            ObjectDB db = CreateObjectDB();
+            ObjectDB db = GameScene.CreateObjectDB();
             Player player = GameScene.CreatePlayer("Alice", position);
             Player.m_localPlayer = player;
             if (meads > 0) player.GetInventory().AddItem(db.GetItemPrefab("MeadHealthMinor"), meads);
             return player;
-        }
-
-        internal static ObjectDB CreateObjectDB()
-        {
-            GameObject go = new GameObject("ObjectDB");
-            go.SetActive(false);
-            ObjectDB db = go.AddComponent<ObjectDB>();
-            GameObject mead = new GameObject("MeadHealthMinor");
-            mead.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_mead_hp_minor";
-            db.m_items.Add(mead);
-            db.m_StatusEffects.Add(new StatusEffect { name = "SoftDeath", m_name = "$se_softdeath" });
-            foreach (string name in new[] { "Poison", "Burning", "Spirit" })
-                db.m_StatusEffects.Add(new StatusEffect { name = name });
-            go.SetActive(true);
-            return db;
         }
 
         internal static void Step(int frames = 1, float seconds = 0.1f)

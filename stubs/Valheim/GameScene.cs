@@ -14,6 +14,24 @@ public static class GameScene
         net.AddComponent<ZNetScene>();
     }
 
+    /// <summary>
+    /// The game's item and status effect database, with the items and effects the mod names:
+    /// MeadHealthMinor, and SoftDeath, Poison, Burning and Spirit. It wakes once they are in.
+    /// </summary>
+    public static ObjectDB CreateObjectDB()
+    {
+        GameObject go = new GameObject("ObjectDB");
+        go.SetActive(false);
+        ObjectDB db = go.AddComponent<ObjectDB>();
+        GameObject mead = new GameObject("MeadHealthMinor");
+        mead.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_mead_hp_minor";
+        db.m_items.Add(mead);
+        foreach (string name in new[] { "SoftDeath", "Poison", "Burning", "Spirit" })
+            db.m_StatusEffects.Add(new StatusEffect { name = name, m_name = "$se_" + name.ToLowerInvariant() });
+        go.SetActive(true);
+        return db;
+    }
+
     /// <summary>A player as the game's player prefab makes it, owned by this session.</summary>
     public static Player CreatePlayer(string name, Vector3 position)
     {

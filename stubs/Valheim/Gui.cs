@@ -94,11 +94,12 @@ public class Localization
         LoadCSV(language);
     }
 
-    /// <summary>The game's own words; the mod uses one of them.</summary>
+    /// <summary>The game's own words that the mod and the host's items use.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadCSV(string language)
     {
         AddWord("msg_toofar", "Too far");
+        AddWord("item_mead_hp_minor", "Minor healing mead");
     }
 }
 
