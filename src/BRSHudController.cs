@@ -976,7 +976,8 @@ namespace BraleNo
                           + "$tag_brs_release_in_bal " + remaining.ToString("0") + "s";
 
             // An item requirement only changes the body text when the revive is possible.
-            // Otherwise the rule's reason text is shown, if it has one.
+            // Otherwise the rule's reason text is shown, if it has one; a disabled self-revive
+            // shows its reason too.
             if (selfEnabled)
             {
                 if (requireItem)
@@ -996,6 +997,8 @@ namespace BraleNo
                         body += "\n\n" + reason;
                 }
             }
+            else
+                body += "\n\n" + reason;
 
             DisableExtraPopupButtons();
 
