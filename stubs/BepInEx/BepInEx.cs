@@ -76,7 +76,6 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;
             string section = string.Empty;
             foreach (string raw in File.ReadAllLines(configPath))
@@ -87,8 +86,6 @@ namespace BepInEx.Configuration
                 else if (!line.StartsWith("#") && equals > 0) m_fileValues[(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
             }
         }
-
-        public string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {

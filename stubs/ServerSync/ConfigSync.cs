@@ -1,15 +1,12 @@
 // Stand-in for ServerSync: it keeps what it is given. There is no server here, so it enforces
 // nothing.
 using System;
-using System.Collections.Generic;
 using BepInEx.Configuration;
 
 namespace ServerSync
 {
     public class ConfigSync
     {
-        private readonly List<object> m_entries = new List<object>();
-
         public ConfigSync(string name)
         {
             Name = name;
@@ -24,9 +21,7 @@ namespace ServerSync
 
         public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
         {
-            SyncedConfigEntry<T> synced = new SyncedConfigEntry<T>(configEntry);
-            m_entries.Add(synced);
-            return synced;
+            return new SyncedConfigEntry<T>(configEntry);
         }
 
         public void AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig) where T : IConvertible

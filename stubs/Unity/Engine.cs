@@ -144,7 +144,7 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
     }
 
-    public enum KeyCode { None = 0, Escape = 27, E = 101 }
+    public enum KeyCode { None = 0, Escape = 27 }
 
     /// <summary>
     /// Key state is set by the host; GetKeyDown is true during the step in which a key went down.

@@ -251,13 +251,7 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent { get { return m_parent; } set { SetParent(value); } }
-        public int childCount { get { return m_children.Count; } }
-
-        public Transform GetChild(int index)
-        {
-            return m_children[index];
-        }
+        public Transform parent { get { return m_parent; } }
 
         public Vector3 position
         {
@@ -269,11 +263,6 @@ namespace UnityEngine
         {
             get { return m_parent == null ? localRotation : m_parent.rotation * localRotation; }
             set { localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value; }
-        }
-
-        public void SetParent(Transform newParent)
-        {
-            SetParent(newParent, true);
         }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -360,7 +349,7 @@ namespace UnityEngine
                 m_awoken = true;
                 Engine.Call(this, "Awake");
             }
-            bool shouldRun = active && enabled && m_awoken && !m_destroyed;
+            bool shouldRun = active && enabled;
             if (shouldRun && !m_isEnabled)
             {
                 m_isEnabled = true;

@@ -108,7 +108,7 @@ public class Humanoid : Character
     public Inventory GetInventory() { return m_inventory; }
 }
 
-public class Player : Humanoid, Hoverable
+public class Player : Humanoid
 {
     public static Player m_localPlayer;
     public GameObject m_hovering;
@@ -174,7 +174,6 @@ public class Player : Humanoid, Hoverable
         return GetPlayerName();
     }
 
-    public string GetHoverName() { return GetPlayerName(); }
     public string GetPlayerName() { return m_name; }
     public GameObject GetHoverObject() { return m_hovering; }
 
