@@ -13,10 +13,9 @@ namespace Brivovel.Shared
         private static AudioMan _audioMan;
         private static Action<string> _logInfo;
         private static Action<string> _logWarning;
-        private static Action<string> _logError;
 
         /// <summary>
-        /// Info messages are written only while this is on; warnings and errors always.
+        /// Info messages are written only while this is on; warnings always.
         /// </summary>
         public static bool DebugLogging { get; set; }
 
@@ -24,7 +23,6 @@ namespace Brivovel.Shared
         {
             _logInfo = info;
             _logWarning = warning;
-            _logError = error;
         }
 
         public static void OnAudioManAwake(AudioMan audioMan)
@@ -39,12 +37,6 @@ namespace Brivovel.Shared
         /// </summary>
         public static void Process(GameObject root)
         {
-            if (root == null)
-            {
-                _logError?.Invoke("[AudioRouting] Process was called without a root object.");
-                return;
-            }
-
             AudioMixerGroup gameGroup = FindGameMixerGroup();
             if (gameGroup == null)
             {
