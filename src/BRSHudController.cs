@@ -872,6 +872,12 @@ namespace BraleNo
                 return;
             }
 
+            // The suppression flag set in LateUpdate is cleared only once Escape is no longer
+            // held. Until then OnReleaseSoulClicked returns early. The check runs before the
+            // fallback branch, so the fallback window's release button is covered too.
+            if (_suppressReleaseUntilEscapeUp && !Input.GetKey(KeyCode.Escape))
+                _suppressReleaseUntilEscapeUp = false;
+
             // The clone is not ready. The cursor is still captured so the OnGUI fallback window
             // can be clicked. The camera stays frozen unless the pause menu owns input.
             if (!_isSetup || _downedPopupRoot == null)
@@ -890,17 +896,11 @@ namespace BraleNo
 
             _fallbackLogged = false;
 
-            // Popup text and state refresh at most every 0.1s of scaled time. While time is
-            // paused, Time.time stops and refreshing stops with it.
-            if (Time.time < _nextRefreshTime)
+            // Popup text and state refresh at most every 0.1s of unscaled time, so they go on
+            // while a pause stops scaled time.
+            if (Time.unscaledTime < _nextRefreshTime)
                 return;
-            _nextRefreshTime = Time.time + 0.1f;
-
-            // The suppression flag set in LateUpdate is cleared only once Escape is no longer
-            // held. Until then OnReleaseSoulClicked returns early. The check sits behind the 0.1s
-            // throttle, so it clears up to 100ms after key-up.
-            if (_suppressReleaseUntilEscapeUp && !Input.GetKey(KeyCode.Escape))
-                _suppressReleaseUntilEscapeUp = false;
+            _nextRefreshTime = Time.unscaledTime + 0.1f;
 
             // The pause menu takes precedence. The modal is hidden and UI selection cleared so
             // menu navigation does not act on popup buttons.

@@ -105,10 +105,12 @@ namespace RalmeRa.Tests
             Player player = DownedWithPopup(host, 1);
 
             Menu.m_visible = true;
+            Time.timeScale = 0f;
             Host.Step();
             Assert.False(Clone().gameObject.activeSelf);
             Assert.False(ZInput.IsMouseActive());
             Menu.m_visible = false;
+            Time.timeScale = 1f;
 
             Input.SetKey(KeyCode.Escape, true);
             Host.Step();
@@ -143,6 +145,15 @@ namespace RalmeRa.Tests
             Host.Step(12);
             Assert.Equal(new[] { "Second Chance - Downed", "Recovery interface unavailable. You can still wait for assistance or release your soul.", "Try to resurrect", "Release soul" }, GUI.drawn);
             Assert.True(ZInput.IsMouseActive());
+
+            Input.SetKey(KeyCode.Escape, true);
+            Host.Step();
+            Input.SetKey(KeyCode.Escape, false);
+            Host.Step();
+            GUI.Press("Release soul");
+            Host.Step();
+            Assert.True(player.ReleaseRequested());
+            player.SetReleaseRequested(false);
 
             UnityEngine.Object.Destroy(Hud.instance);
             Assert.False(ZInput.IsMouseActive());

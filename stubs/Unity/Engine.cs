@@ -28,8 +28,8 @@ namespace UnityEngine
         /// </summary>
         public static void Step(float seconds)
         {
-            Time.deltaTime = seconds;
-            Time.time += seconds;
+            Time.deltaTime = seconds * Time.timeScale;
+            Time.time += Time.deltaTime;
             Time.unscaledTime += seconds;
             ZNet.Advance(seconds);
             ZNetView.DeliverQueued();
@@ -62,6 +62,7 @@ namespace UnityEngine
             s_coroutines.Clear();
             ZNetView.s_queue.Clear();
             Time.time = Time.unscaledTime = Time.deltaTime = 0f;
+            Time.timeScale = 1f;
         }
 
         private static void ForEachRunning(string method)
@@ -142,6 +143,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; }
+        public static float timeScale { get; set; } = 1f;
     }
 
     public enum KeyCode { None = 0, Escape = 27 }
