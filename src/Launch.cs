@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace BraleNo
 {
-    [BepInPlugin("brivovel.beldevio.RalmeRa", "RalmeRa", "1.0.18")]
+    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
     public class Launch : BaseUnityPlugin
     {
         public const string PluginGUID = "brivovel.beldevio.RalmeRa";

@@ -71,11 +71,10 @@ namespace BraleNo
         }
 
         /// <summary>
-        /// Priority 800 (Priority.First) runs this prefix before default-priority prefixes on the
-        /// same method.
+        /// Priority.First runs this prefix before default-priority prefixes on the same method.
         /// </summary>
         [HarmonyPatch(typeof(Localization), nameof(Localization.SetupLanguage))]
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         private class Translation_SetupLanguage
         {
             /// <summary>
@@ -89,7 +88,7 @@ namespace BraleNo
         }
 
         [HarmonyPatch(typeof(Localization), nameof(Localization.LoadCSV))]
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         private class Translation_LoadCSV
         {
             private static void Prefix(Localization __instance, string language)
