@@ -301,11 +301,11 @@ namespace BraleNo
 
             // Self-potion revive counts as off when its config entry is null, and friend revive
             // counts as on.
-            bool revivyAllowed = BRSConfig.AllowSelfPotionRevive != null
+            bool selfReviveAllowed = BRSConfig.AllowSelfPotionRevive != null
                 && BRSConfig.AllowSelfPotionRevive.Value;
             bool friendAllowed = BRSConfig.AllowFriendRevive == null || BRSConfig.AllowFriendRevive.Value;
 
-            if (!revivyAllowed && !friendAllowed)
+            if (!selfReviveAllowed && !friendAllowed)
             {
                 return true;
             }

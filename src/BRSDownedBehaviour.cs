@@ -573,14 +573,14 @@ internal sealed class BRSDownedBehaviour : MonoBehaviour, Hoverable, Interactabl
     private Player ResolveRemoteReviver(long sender, ZDOID id)
     {
         if (id == ZDOID.None || ZDOMan.instance == null || ZNetScene.instance == null) return null;
-        ZDO m = ZDOMan.instance.GetZDO(id);
+        ZDO reviverZdo = ZDOMan.instance.GetZDO(id);
         // The sender must own the reviver's ZDO, so a peer can only revive as its own character.
-        if (m == null || m.GetOwner() != sender) return null;
-        ZNetView v = ZNetScene.instance.FindInstance(m);
-        if (v == null || !v.IsValid()) return null;
-        Player p = v.GetComponent<Player>();
+        if (reviverZdo == null || reviverZdo.GetOwner() != sender) return null;
+        ZNetView reviverView = ZNetScene.instance.FindInstance(reviverZdo);
+        if (reviverView == null || !reviverView.IsValid()) return null;
+        Player reviver = reviverView.GetComponent<Player>();
         // A downed player cannot be their own remote reviver.
-        return p != _player ? p : null;
+        return reviver != _player ? reviver : null;
     }
     private void RPC_HoldBegin(long sender, ZDOID reviverId, int session)
     {

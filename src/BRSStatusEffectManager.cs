@@ -6,7 +6,7 @@ using UnityEngine;
 namespace BraleNo
 {
     /// <summary>
-    /// Shows a HUD/status-bar icon and status text during Ressurection Sickness.
+    /// Shows a HUD/status-bar icon and status text during Resurrection Sickness.
     ///
     /// Visual only — does not block revive rules.
     /// The cooldown effect's TTL is kept in sync with the remaining cooldown.
