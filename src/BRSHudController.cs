@@ -638,8 +638,7 @@ namespace BraleNo
             if (tmp != null)
                 return tmp;
 
-            Text txt = t.GetComponent<Text>();
-            return txt as Component;
+            return t.GetComponent<Text>();
         }
 
         private static Component GetButtonTextComponent(Button button)
@@ -931,9 +930,7 @@ namespace BraleNo
 
             if (BRSConfig.AllowSelfPotionRevive.Value)
             {
-                string ignored;
-                bool canRevive = BRSReviveRules.CanSelfRevive(p, out ignored);
-                GUI.enabled = canRevive;
+                GUI.enabled = BRSReviveRules.CanSelfRevive(p, out _);
                 if (GUI.Button(new Rect(rect.x + 15f, rect.y + 85f, width - 30f, 30f), "Try to resurrect"))
                     OnSelfReviveClicked();
                 GUI.enabled = true;
@@ -955,9 +952,8 @@ namespace BraleNo
             bool requireItem = BRSConfig.RequireItemForSelfReviveEffective;
 
             bool hasItem = true;
-            ItemDrop.ItemData invItem;
             if (requireItem)
-                hasItem = BRSItemUtils.TryFindResurrectionPotion(player, out invItem);
+                hasItem = BRSItemUtils.TryFindResurrectionPotion(player, out _);
 
             bool canRevive = false;
             string reason = string.Empty;
@@ -1010,10 +1006,9 @@ namespace BraleNo
 
             // The self-revive button is hidden only when the feature is disabled. When revive is
             // not possible it stays visible but not interactable.
-            bool showSelfButton = selfEnabled;
             if (_buttonYes != null)
             {
-                _buttonYes.gameObject.SetActive(showSelfButton);
+                _buttonYes.gameObject.SetActive(selfEnabled);
                 _buttonYes.interactable = canRevive;
             }
 
@@ -1046,7 +1041,7 @@ namespace BraleNo
                     // When self-revive is shown, nothing is preselected, so Submit or controller
                     // input cannot choose either action. Otherwise release gets the selection,
                     // since it is the only action.
-                    if (showSelfButton)
+                    if (selfEnabled)
                         EventSystem.current.SetSelectedGameObject(null);
                     else if (_buttonNo != null && _buttonNo.gameObject.activeInHierarchy)
                         EventSystem.current.SetSelectedGameObject(_buttonNo.gameObject);

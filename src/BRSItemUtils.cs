@@ -83,7 +83,6 @@ namespace BraleNo
                 return false;
             }
 
-            List<ItemDrop.ItemData> _;
             // A configured amount below 1 is raised to 1.
             int amount = Mathf.Max(1, BRSConfig.ResurrectionItemAmount.Value);
             return FindOption(player.GetInventory(), amount, out foundItem, out _);
@@ -104,7 +103,6 @@ namespace BraleNo
             Inventory inventory = player.GetInventory();
             amount = Mathf.Max(1, amount);
             List<ItemDrop.ItemData> stacks;
-            ItemDrop.ItemData _;
             if (!FindOption(inventory, amount, out _, out stacks))
                 return false;
             return Deduct(inventory, player, stacks, amount);

@@ -17,8 +17,8 @@ namespace BraleNo
         /// </summary>
         private static readonly Dictionary<string, string> DownedAnimations = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            { "Sit", "emote_sit" },
-            { "Bed", "attach_bed" },
+            { "Sit", SitAnimation },
+            { "Bed", BedAnimation },
             { "Dance", "emote_dance" },
             { "Headbang", "emote_headbang" }
         };
